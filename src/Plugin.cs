@@ -79,13 +79,21 @@ public class Plugin : BasePlugin
             }),
             postfix: preAdd, label: "RelicMode.AddRelic(int,...)");
 
-        // Only the DropItem overload taking an ItemData, a Vector2, an int and a uint is hooked.
+        // Two DropItem overloads are hooked, each picked by its parameter list: the one taking an
+        // ItemData, a Vector2, an int and a uint gets the prefix, the dropId one the trace postfix.
         TryPatch(harmony,
             AccessTools.Method(typeof(Wogame.Combat.DropComponent), nameof(Wogame.Combat.DropComponent.DropItem), new[]
             {
                 typeof(Wogame.ItemData), typeof(UnityEngine.Vector2), typeof(int), typeof(uint)
             }),
             prefix: preDropItem, label: "DropComponent.DropItem(ItemData)");
+
+        TryPatch(harmony,
+            AccessTools.Method(typeof(Wogame.Combat.DropComponent), nameof(Wogame.Combat.DropComponent.DropItem), new[]
+            {
+                typeof(int), typeof(uint), typeof(Wogame.DropRuleSource)
+            }),
+            postfix: postDropItem, label: "DropComponent.DropItem(int)");
 
         TryPatch(harmony,
             AccessTools.Method(typeof(Wogame.ShowEntityExtension), nameof(Wogame.ShowEntityExtension.ShowDrop)),

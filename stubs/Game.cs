@@ -246,6 +246,10 @@ namespace Wogame.Combat
         public void DropItem(ItemData itemData, Vector2 pos, int index, uint ownerClientIndex) =>
             Lay(new DropEntity { Item = itemData });
 
+        /// <summary>Drops the item of that id.</summary>
+        public void DropItem(int dropId, uint clientIndex, DropRuleSource dropRuleSource) =>
+            DropItem(new ItemData { mId = dropId }, default, 0, clientIndex);
+
         /// <summary>Lays an entity on the ground under a new instance id.</summary>
         public int Lay(ItemEntity entity)
         {

@@ -1,5 +1,8 @@
+using System;
+using System.IO;
 using PassTheFearInventoryIncrease;
 using Wogame;
+using Wogame.Combat;
 using Xunit;
 
 namespace Tests;
@@ -22,6 +25,14 @@ public class JobTests
         return relicMode;
     }
 
+    /// <summary>Sends the console, where the loader's log writes, to a string.</summary>
+    private static StringWriter CaptureLog()
+    {
+        var log = new StringWriter();
+        Console.SetOut(log);
+        return log;
+    }
+
     private static void Buy(RelicMode relicMode, int id) => relicMode.AddRelic(id, 1, true, DestroyType.None, null);
 
     [Fact]
@@ -32,5 +43,14 @@ public class JobTests
 
         Assert.Equal(12, relicMode.maxRelicCount);
         Assert.Equal(12, relicMode.GetOwnRelicCount());
+    }
+
+    [Fact]
+    public void DropTraceLogsSourceAndDropId()
+    {
+        var log = CaptureLog();
+        new DropComponent(LogIn()).DropItem(205, 1, DropRuleSource.Chest);
+
+        Assert.Contains("DropItem done(source=Chest, dropId=205).", log.ToString());
     }
 }
