@@ -136,7 +136,8 @@ internal static class Patches
             {
                 var info = relicList[i];
                 if (info == null || info.RelicData == null) continue;
-                if (info.RelicData.ID == itemId)
+                // Only a relic the picking player owns makes the pickup a duplicate.
+                if (info.RelicData.ID == itemId && info.RelicData.OwnerClientIndex == (uint)playerId)
                 {
                     Plugin.Log.LogInfo($"  Pickup skipped: relic {itemId} already in bag (duplicate drop).");
                     // Returning false skips the original Pickup, so the duplicate entity is

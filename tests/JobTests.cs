@@ -151,9 +151,13 @@ public class JobTests
         int plain = drops.Lay(new ItemEntity());
         drops.Pickup(1, newRelic, 0, 102);
         drops.Pickup(1, plain, 0, 101);
-
         Assert.Equal(new[] { 101, 102 }, relicMode.GetOwnRelicList().Select(info => info.RelicData.ID));
         Assert.Empty(drops.OnGround);
+
+        // Another player takes a relic the local player owns.
+        var log = CaptureLog();
+        drops.Pickup(2, drops.Lay(new DropEntity { Item = new ItemData { mId = 101 } }), 0, 101);
+        Assert.Contains("AddRelic(id=101, owner=2)", log.ToString());
     }
 
     [Fact]
