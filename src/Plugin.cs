@@ -40,12 +40,12 @@ public class Plugin : BasePlugin
         // The plugin GUID doubles as the Harmony ID, so every patch below is owned by this plugin.
         var harmony = new Harmony(PluginGuid);
 
-        var preSetMax      = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_SetMaxRelicCount_Postfix)));
-        var preLogin       = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_OnPostLogin_Postfix)));
-        var preOwn         = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_GetOwnRelicCount_Postfix)));
-        var preAdd         = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_AddRelic_Postfix)));
-        var preDrop        = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.DropComponent_Pickup_Prefix)));
-        var postFix        = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.DropComponent_Pickup_Postfix)));
+        var postSetMax     = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_SetMaxRelicCount_Postfix)));
+        var postLogin      = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_OnPostLogin_Postfix)));
+        var postOwn        = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_GetOwnRelicCount_Postfix)));
+        var postAdd        = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.RelicMode_AddRelic_Postfix)));
+        var prePickup      = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.DropComponent_Pickup_Prefix)));
+        var postPickup     = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.DropComponent_Pickup_Postfix)));
         var preDropItem    = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.DropComponent_DropItemEntity_Prefix)));
         var postDropItem   = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.DropComponent_DropItem_Postfix)));
         var preShowDrop    = new HarmonyMethod(AccessTools.Method(typeof(Patches), nameof(Patches.ShowEntityExtension_ShowDrop_Prefix)));
@@ -57,17 +57,17 @@ public class Plugin : BasePlugin
 
         TryPatch(harmony,
             AccessTools.Method(typeof(Wogame.RelicMode), nameof(Wogame.RelicMode.SetMaxRelicCount)),
-            postfix: preSetMax, label: "RelicMode.SetMaxRelicCount");
+            postfix: postSetMax, label: "RelicMode.SetMaxRelicCount");
 
         // These methods are named by string rather than nameof. If no method by that name exists,
         // AccessTools returns null and TryPatch logs a skip.
         TryPatch(harmony,
             AccessTools.Method(typeof(Wogame.RelicMode), "OnPostLogin"),
-            postfix: preLogin, label: "RelicMode.OnPostLogin");
+            postfix: postLogin, label: "RelicMode.OnPostLogin");
 
         TryPatch(harmony,
             AccessTools.Method(typeof(Wogame.RelicMode), nameof(Wogame.RelicMode.GetOwnRelicCount)),
-            postfix: preOwn, label: "RelicMode.GetOwnRelicCount");
+            postfix: postOwn, label: "RelicMode.GetOwnRelicCount");
 
         // The explicit parameter list picks this one AddRelic overload (the last argument is the
         // interop wrapper for an int array). Other overloads stay unpatched.
@@ -77,7 +77,7 @@ public class Plugin : BasePlugin
                 typeof(int), typeof(uint), typeof(bool),
                 typeof(Wogame.DestroyType), typeof(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>)
             }),
-            postfix: preAdd, label: "RelicMode.AddRelic(int,...)");
+            postfix: postAdd, label: "RelicMode.AddRelic(int,...)");
 
         // Two DropItem overloads are hooked, each picked by its parameter list: the one taking an
         // ItemData, a Vector2, an int and a uint gets the prefix, the dropId one the trace postfix.
@@ -103,7 +103,7 @@ public class Plugin : BasePlugin
         // original runs.
         TryPatch(harmony,
             AccessTools.Method(typeof(Wogame.Combat.DropComponent), nameof(Wogame.Combat.DropComponent.Pickup)),
-            prefix: preDrop, postfix: postFix, label: "DropComponent.Pickup");
+            prefix: prePickup, postfix: postPickup, label: "DropComponent.Pickup");
 
 
         TryPatch(harmony,
