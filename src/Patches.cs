@@ -110,7 +110,7 @@ internal static class Patches
     }
 
     public static bool DropComponent_Pickup_Prefix(
-        Wogame.Combat.DropComponent __instance, int playerId, int instanceId, int slot, int configId)
+        DropComponent __instance, int playerId, int instanceId, int slot, int configId)
     {
         try
         {
@@ -206,7 +206,7 @@ internal static class Patches
 
     //  Diagnostic
     public static void DropComponent_Pickup_Postfix(
-        Wogame.Combat.DropComponent __instance, int playerId, int instanceId, int slot, int configId)
+        DropComponent __instance, int playerId, int instanceId, int slot, int configId)
     {
         try
         {
@@ -442,8 +442,7 @@ internal static class Patches
             // `missing`.
             if (rd == null) continue;
             // Rebuild from the RelicData without an equip array.
-            var ro = new RelicOnlineData(rd.ID, rd.KeyID, (Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>)null, rd.OwnerClientIndex);
-            relics.Add(ro);
+            relics.Add(new RelicOnlineData(rd.ID, rd.KeyID, null, rd.OwnerClientIndex));
         }
         Plugin.Log.LogInfo($"  [{label}] Extended Relics data list: {existing} -> {relics.Count} entries.");
     }
