@@ -228,8 +228,7 @@ internal static class Patches
             var items = __instance.battleSetRelicItems;
             var container = __instance.mTrans_Relic;
             if (items == null || container == null) return;
-            var wired = items.Count > 0 ? items[0] : null;
-            CloneAndWireBattleSetItems(container, items, wired, "BattleSetForm");
+            CloneAndWireBattleSetItems(container, items, "BattleSetForm");
         }
         catch (Exception ex)
         {
@@ -257,8 +256,7 @@ internal static class Patches
             var items = __instance.relicItems;
             var container = __instance.mTrans_Relic;
             if (items == null || container == null) return;
-            var wired = items.Count > 0 ? items[0] : null;
-            CloneAndWireBattleSetItems(container, items, wired, "RelicChangeForm");
+            CloneAndWireBattleSetItems(container, items, "RelicChangeForm");
 
             // Extend relicInfos so OnOpen can pick it up IMMEDIATELY.
             ExtendRelicInfoList(__instance.relicInfos, "RelicChangeForm");
@@ -276,8 +274,7 @@ internal static class Patches
             var items = __instance.relicItems;
             var container = __instance.mTrans_Relic;
             if (items == null || container == null) return;
-            var wired = items.Count > 0 ? items[0] : null;
-            CloneAndWireRelicItems(container, items, wired, "RelicCompoundForm");
+            CloneAndWireRelicItems(container, items, "RelicCompoundForm");
 
             // Extend relicInfos so this on the first open to get all owned relics
             ExtendRelicInfoList(__instance.relicInfos, "RelicCompoundForm");
@@ -322,7 +319,7 @@ internal static class Patches
     // clone->add to item list . grid widen
     private static void CloneAndWireBattleSetItems(
         RectTransform container, Il2CppSystem.Collections.Generic.List<BattleSetRelicItem> items,
-        BattleSetRelicItem wired, string label)
+        string label)
     {
         int desired = Plugin.MaxRelicCount.Value;
         // The grid may sit on the container itself or on any descendant, including an inactive
@@ -372,7 +369,7 @@ internal static class Patches
     // clone -> add to item list -> grid widen
     private static void CloneAndWireRelicItems(
         RectTransform container, Il2CppSystem.Collections.Generic.List<RelicItem> items,
-        RelicItem wired, string label)
+        string label)
     {
         int desired = Plugin.MaxRelicCount.Value;
         GridLayoutGroup grid = container.GetComponent<GridLayoutGroup>()
