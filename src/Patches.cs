@@ -177,8 +177,8 @@ internal static class Patches
                 if (info.RelicData.ID == itemId)
                 {
                     Plugin.Log.LogInfo($"  Suppressed ground drop: relic {itemId} already in bag (duplicate from buy).");
-                    // Returning false from a Harmony prefix skips DropItemEntity, so no entity is
-                    // created for this item.
+                    // Returning false from a Harmony prefix skips this DropItem overload, so no
+                    // entity is created for this item.
                     return false; // suppress duplicate ground-drop
                 }
             }
@@ -276,7 +276,7 @@ internal static class Patches
             if (items == null || container == null) return;
             CloneAndWireRelicItems(container, items, "RelicCompoundForm");
 
-            // Extend relicInfos so this on the first open to get all owned relics
+            // Extend relicInfos so the first open gets all owned relics.
             ExtendRelicInfoList(__instance.relicInfos, "RelicCompoundForm");
         }
         catch (Exception ex)
@@ -316,7 +316,7 @@ internal static class Patches
         }
     }
 
-    // clone->add to item list . grid widen
+    // grid widen -> clone -> add to item list
     private static void CloneAndWireBattleSetItems(
         RectTransform container, Il2CppSystem.Collections.Generic.List<BattleSetRelicItem> items,
         string label)
@@ -366,7 +366,7 @@ internal static class Patches
         Plugin.Log.LogInfo($"  [{label}] Cloned + added {missing} item(s): {existing} -> {desired} in item list, {columns} columns (game will bind them).");
     }
 
-    // clone -> add to item list -> grid widen
+    // grid widen -> clone -> add to item list
     private static void CloneAndWireRelicItems(
         RectTransform container, Il2CppSystem.Collections.Generic.List<RelicItem> items,
         string label)
