@@ -300,12 +300,12 @@ internal static class Patches
             // other item that has none.
             for (int i = 1; i < items.Count; i++)
             {
-                var c = items[i];
-                if (c == null) continue;
+                var item = items[i];
+                if (item == null) continue;
                 // Only missing callbacks are filled in, so an item keeps any callback it already
                 // has. All filled items share the first item's delegates.
-                if (c.clickAction == null && first.clickAction != null) c.clickAction = first.clickAction;
-                if (c.enterAction == null && first.enterAction != null) c.enterAction = first.enterAction;
+                if (item.clickAction == null && first.clickAction != null) item.clickAction = first.clickAction;
+                if (item.enterAction == null && first.enterAction != null) item.enterAction = first.enterAction;
             }
 
             Plugin.Log.LogInfo($"  [RelicCompoundForm] Copied click/enter callbacks onto {items.Count - 1} item(s).");
